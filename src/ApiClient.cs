@@ -114,7 +114,7 @@ internal class ApiClient
                     var createTime = r.TryGetProperty("video_create_time", out var ctEl) ? (ctEl.GetString() ?? "") : "";
                     var added = r.TryGetProperty("added_at", out var addEl) ? addEl.GetString() : null;
                     // 去掉标题最后 “(用户名)” 后缀展示友好
-                    if (title.Length > 0 && title.EndsWith(')'))
+                    if (title.Length > 0 && title.EndsWith(")"))
                     {
                         // For "Clip (alice)" this gives "Clip " with the space kept. lp > 0 keeps
                         // a title that begins with '(', such as "(x)", from becoming empty.
@@ -162,7 +162,7 @@ internal class ApiClient
                         var t2 = row.TryGetProperty("title", out var ts) ? (ts.GetString() ?? "") : "";
                         var d2 = row.TryGetProperty("description", out var ds) ? (ds.GetString() ?? "") : "";
                         var c2 = row.TryGetProperty("video_create_time", out var cs) ? (cs.GetString() ?? "") : "";
-                        if (t2.Length > 0 && t2.EndsWith(')'))
+                        if (t2.Length > 0 && t2.EndsWith(")"))
                         {
                             int lp2 = t2.LastIndexOf('(');
                             if (lp2 > 0) t2 = t2.Substring(0, lp2);

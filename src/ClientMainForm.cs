@@ -272,10 +272,11 @@ internal class ClientMainForm : Form
         // Filter bar - client
         var filterBar = new Panel { Height=36, Dock=DockStyle.Top, BackColor=CTheme.BgPanel, Padding=new Padding(6,4,6,4) };
         filterBar.Paint += (_,pe) => pe.Graphics.DrawLine(new Pen(CTheme.Border),0,filterBar.Height-1,filterBar.Width,filterBar.Height-1);
+        var filterTip = new ToolTip();
         var lbl1 = new Label { Text="作者:",ForeColor=CTheme.TextSecond,Font=CTheme.FontSmall,Width=36,Dock=DockStyle.Left,TextAlign=ContentAlignment.MiddleLeft};
-        StyleTb(_txtFilterTitle); _txtFilterTitle.Width=120; _txtFilterTitle.Dock=DockStyle.Left; _txtFilterTitle.PlaceholderText="支持 * 和 ?";
+        StyleTb(_txtFilterTitle); _txtFilterTitle.Width=120; _txtFilterTitle.Dock=DockStyle.Left; filterTip.SetToolTip(_txtFilterTitle,"支持 * 和 ?");
         var lbl2 = new Label { Text="  时间:",ForeColor=CTheme.TextSecond,Font=CTheme.FontSmall,Width=44,Dock=DockStyle.Left,TextAlign=ContentAlignment.MiddleLeft};
-        StyleTb(_txtFilterTime); _txtFilterTime.Width=140; _txtFilterTime.Dock=DockStyle.Left; _txtFilterTime.PlaceholderText="支持 * 和 ?";
+        StyleTb(_txtFilterTime); _txtFilterTime.Width=140; _txtFilterTime.Dock=DockStyle.Left; filterTip.SetToolTip(_txtFilterTime,"支持 * 和 ?");
         _btnFilter.Text="过滤"; _btnFilter.Width=60; _btnFilter.Dock=DockStyle.Left; _btnFilter.BackColor=CTheme.Accent; _btnFilter.ForeColor=Color.White;
         _btnFilter.Click += (_,_) => ApplyDoneFilter();
         _btnClearFilter.Text="清除"; _btnClearFilter.Width=60; _btnClearFilter.Dock=DockStyle.Left; _btnClearFilter.BackColor=CTheme.BgPanel;

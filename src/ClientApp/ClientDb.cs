@@ -104,6 +104,7 @@ internal static class ClientDb
         TryAlter("ALTER TABLE download_queue ADD COLUMN is_direct INTEGER NOT NULL DEFAULT 0");
         TryAlter("ALTER TABLE download_queue ADD COLUMN video_create_time TEXT NOT NULL DEFAULT ''");
         TryAlter("ALTER TABLE download_queue ADD COLUMN added_at TEXT NOT NULL DEFAULT ''");
+        TryAlter("ALTER TABLE download_queue ADD COLUMN submitted_by TEXT NOT NULL DEFAULT ''");
     }
 
     private static void TryAlter(string sql)
