@@ -173,9 +173,9 @@ internal class ApiClient
                         if (!tasks.Any(x => x.Url == url2))
                         {
                             var direct = !url2.StartsWith("https://weixin.qq.com/sph/", StringComparison.OrdinalIgnoreCase);
-                            // These items get no ServerId, so they carry the type's default rather
-                            // than a server id.
-                            tasks.Add(new ClientDownloadItem { Title = t2, Description = d2, Url = url2, Status = "waiting", IsDirect = direct, VideoCreateTime = c2 });
+                            // The server id is kept so that these rows are acknowledged too.
+                            var id2 = row.TryGetProperty("id", out var idEl2) ? idEl2.GetInt32() : 0;
+                            tasks.Add(new ClientDownloadItem { ServerId = id2, Title = t2, Description = d2, Url = url2, Status = "waiting", IsDirect = direct, VideoCreateTime = c2 });
                         }
                     }
                 }
