@@ -11,10 +11,13 @@ if [ -n "$need" ]; then
   apt-get update -q
   DEBIAN_FRONTEND=noninteractive apt-get install -y -q $need
 fi
-if [ ! -f certs/cert.pem ]; then
-  mkdir -p certs
+# One certificate for the whole machine, so that every checkout serves the one Mono trusts.
+store=/usr/local/share/weixin-standin
+if [ ! -f "$store/cert.pem" ]; then
+  mkdir -p "$store"
   openssl req -x509 -newkey rsa:2048 -nodes -days 3650 -subj /CN=weixin.qq.com \
-    -addext subjectAltName=DNS:weixin.qq.com -keyout certs/key.pem -out certs/cert.pem
+    -addext subjectAltName=DNS:weixin.qq.com -keyout "$store/key.pem" -out "$store/cert.pem"
 fi
-cert-sync --quiet certs/cert.pem
+ln -sfn "$store" certs
+cert-sync --quiet "$store/cert.pem"
 grep -q '[[:space:]]weixin\.qq\.com' /etc/hosts || echo '127.0.0.1 weixin.qq.com' >> /etc/hosts
