@@ -7,7 +7,6 @@ internal class CFlatButton : Button
     {
         FlatStyle = FlatStyle.Flat;
         FlatAppearance.BorderColor = CTheme.Border;
-        FlatAppearance.MouseOverBackColor = CTheme.BgHover;
         ForeColor = CTheme.TextPrimary;
         Font      = CTheme.FontMain;
         Cursor    = Cursors.Hand;
