@@ -284,8 +284,8 @@ public class ClientTests : IDisposable
     [Fact]
     public void Upgrade_OpensTheServersUpgradePage()
     {
-        // Mono looks a URL up as a program on PATH before it hands it to xdg-open (which this
-        // Mono finds but does not run), so a script whose path spells the page records that it was opened.
+        // Mono looks a URL up as a program on PATH before it turns to xdg-open (which this Mono
+        // finds but does not run), so a script whose path spells the page records its opening.
         var bin = NewDir();
         string log = Path.Combine(bin, "opened"), page = bin + "/" + Base.Replace("//", "/") + "/?upgrade=1";
         Directory.CreateDirectory(Path.GetDirectoryName(page)!);
