@@ -622,7 +622,13 @@ internal class ClientMainForm : Form
                         Invoke(() => _lvWaiting.Items.Remove(lvi!));
                         SetStatus($"跳过重复视频: {dupEx.Message}");
                     }
-                    catch (OperationCanceledException) { break; }
+                    catch (OperationCanceledException)
+                    {
+                        item.Status = "waiting";
+                        ClientDb.UpdateStatus(item.Id, "waiting");
+                        Invoke(() => { lvi!.SubItems[3].Text = "等待中"; _lvWaiting.Invalidate(); });
+                        break;
+                    }
                     catch (Exception ex)
                     {
                         string reason = ex.Message;
@@ -673,7 +679,8 @@ internal class ClientMainForm : Form
         var result = System.Windows.Forms.MessageBox.Show($"删除记录 [{it.Title}]？\n同时删除本地文件？","确认",MessageBoxButtons.YesNoCancel);
         if (result == DialogResult.Cancel) return;
         ClientDb.DeleteItem(it.Id);
-        if (result == DialogResult.Yes && File.Exists(it.LocalPath)) File.Delete(it.LocalPath);
+        if (result == DialogResult.Yes && File.Exists(it.LocalPath))
+            try { File.Delete(it.LocalPath); } catch (Exception ex) { SetStatus("记录已删除，本地文件删除失败: " + ex.Message); }
         LoadDonePage();
     }
 

@@ -1,5 +1,8 @@
 using System.Diagnostics;
+using System.Net;
+using System.Net.Sockets;
 using System.Reflection;
+using System.Text;
 
 [CollectionDefinition("ui", DisableParallelization = true)]
 public class UiCollection : ICollectionFixture<StandIn> { }
@@ -196,6 +199,35 @@ public class ClientTests : IDisposable
     }
 
     [Fact]
+    public void Download_StoppedMidFile_GoesBackToWaitingAndEndsDoneOnNextStart()
+    {
+        var srv = new TcpListener(IPAddress.Loopback, 0);
+        srv.Start();
+        _ = Task.Run(async () =>
+        {
+            var held = await srv.AcceptTcpClientAsync(); // the first request gets no answer
+            using var c = await srv.AcceptTcpClientAsync();
+            var s = c.GetStream();
+            await s.ReadAsync(new byte[4096], 0, 4096);
+            var resp = Encoding.ASCII.GetBytes("HTTP/1.1 200 OK\r\nContent-Length: 5\r\nConnection: close\r\n\r\nvideo");
+            await s.WriteAsync(resp, 0, resp.Length);
+        });
+        var f = Open("resume", queue: () => ClientDb.AddItem("续", "", $"http://127.0.0.1:{((IPEndPoint)srv.LocalEndpoint).Port}/v.mp4", true));
+        var waiting = F<CDarkListView>(f, "_lvWaiting");
+        var start = F<CFlatButton>(f, "_btnStartDl");
+        start.PerformClick();
+        Assert.True(Until(() => waiting.Items[0].SubItems[3].Text == "下载中"));
+        start.PerformClick();
+        Assert.True(Until(() => start.Text == "▶ 开始下载"));
+        Assert.Equal("等待中", waiting.Items[0].SubItems[3].Text);
+
+        start.PerformClick();
+        Assert.True(Until(() => waiting.Items.Count == 0));
+        Assert.Equal("done", Assert.Single(ClientDb.GetQueueItems()).Status);
+        srv.Stop();
+    }
+
+    [Fact]
     public void QueuePoll_RowAddedFromOutsideShowsAfterTheTimer()
     {
         var f = Open("poll");
@@ -241,6 +273,27 @@ public class ClientTests : IDisposable
             ClientDb.UpdateDone(ClientDb.AddItem(t, "", t, true), t, "", "", "");
         Assert.Equal(new[] { "50%off" }, ClientDb.GetDoneItemsFiltered("50%*", "", 1, 50).Items.Select(i => i.Title));
         Assert.Equal(new[] { "a_b" }, ClientDb.GetDoneItemsFiltered("a_?", "", 1, 50).Items.Select(i => i.Title));
+    }
+
+    [Fact]
+    public void DoneList_DeleteWhenTheFileCannotGo_SaysSoAndKeepsRunning()
+    {
+        // The immutable flag stands in for Windows' lock on a file that a player holds open.
+        string file = Path.Combine(NewDir(), "v.mp4");
+        File.WriteAllText(file, "video");
+        var f = Open("donedel", queue: () => ClientDb.UpdateDone(ClientDb.AddItem("", "", "http://x.test/v", true), "删我", "", file, ""));
+        Process.Start("chattr", $"+i \"{file}\"").WaitForExit();
+        try
+        {
+            var lv = F<CDarkListView>(f, "_lvDone");
+            lv.Items[0].Selected = true;
+            Answer(m => m.DialogResult = DialogResult.Yes);
+            lv.ContextMenuStrip.Items[1].PerformClick();
+            Assert.Empty(lv.Items);
+            Assert.True(File.Exists(file));
+            Assert.StartsWith("记录已删除，本地文件删除失败", F<ToolStripStatusLabel>(f, "_lblStatus").Text);
+        }
+        finally { Process.Start("chattr", $"-i \"{file}\"").WaitForExit(); }
     }
 
     [Fact]
