@@ -53,7 +53,7 @@ internal class ApiClient
     {
         // Login uses its own client because no sid exists yet. Its timeout is 15 seconds, not the
         // 30 of the shared client.
-        var http = new HttpClient();
+        using var http = new HttpClient();
         http.Timeout = TimeSpan.FromSeconds(15);
         var body = JsonSerializer.Serialize(new { username, password });
         using var resp = await http.PostAsync(serverBase.TrimEnd('/') + "/api/login",

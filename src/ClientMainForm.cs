@@ -194,7 +194,7 @@ internal class ClientMainForm : Form
             Padding = new Padding(8, 4, 8, 4) };
         toolbar.Paint += (_, pe) =>
         {
-            pe.Graphics.DrawLine(new Pen(CTheme.Border), 0, toolbar.Height-1, toolbar.Width, toolbar.Height-1);
+            using (var pen = new Pen(CTheme.Border)) pe.Graphics.DrawLine(pen, 0, toolbar.Height-1, toolbar.Width, toolbar.Height-1);
         };
 
         _btnStartDl.Text = "▶ 开始下载";
@@ -271,7 +271,7 @@ internal class ClientMainForm : Form
 
         // Filter bar - client
         var filterBar = new Panel { Height=36, Dock=DockStyle.Top, BackColor=CTheme.BgPanel, Padding=new Padding(6,4,6,4) };
-        filterBar.Paint += (_,pe) => pe.Graphics.DrawLine(new Pen(CTheme.Border),0,filterBar.Height-1,filterBar.Width,filterBar.Height-1);
+        filterBar.Paint += (_,pe) => { using (var pen = new Pen(CTheme.Border)) pe.Graphics.DrawLine(pen,0,filterBar.Height-1,filterBar.Width,filterBar.Height-1); };
         var filterTip = new ToolTip();
         var lbl1 = new Label { Text="作者:",ForeColor=CTheme.TextSecond,Font=CTheme.FontSmall,Width=36,Dock=DockStyle.Left,TextAlign=ContentAlignment.MiddleLeft};
         StyleTb(_txtFilterTitle); _txtFilterTitle.Width=120; _txtFilterTitle.Dock=DockStyle.Left; filterTip.SetToolTip(_txtFilterTitle,"支持 * 和 ?");
@@ -300,7 +300,7 @@ internal class ClientMainForm : Form
     Panel BuildClientPagingBar()
     {
         var bar = new Panel { Height = 34, Dock = DockStyle.Bottom, BackColor = CTheme.BgPanel, Padding = new Padding(6,4,6,4) };
-        bar.Paint += (_,pe) => pe.Graphics.DrawLine(new Pen(CTheme.Border),0,0,bar.Width,0);
+        bar.Paint += (_,pe) => { using (var pen = new Pen(CTheme.Border)) pe.Graphics.DrawLine(pen,0,0,bar.Width,0); };
         _lblPageInfo.ForeColor=CTheme.TextSecond; _lblPageInfo.Font=CTheme.FontSmall; _lblPageInfo.Dock=DockStyle.Left; _lblPageInfo.Width=220; _lblPageInfo.TextAlign=ContentAlignment.MiddleLeft;
         var lblSz = new Label { Text="每页:",ForeColor=CTheme.TextSecond,Font=CTheme.FontSmall,Width=36,Dock=DockStyle.Left,TextAlign=ContentAlignment.MiddleLeft};
         _cmbPageSize.Width=70; _cmbPageSize.Dock=DockStyle.Left;
@@ -399,7 +399,7 @@ internal class ClientMainForm : Form
         catch (OperationCanceledException) { }
         finally
         {
-            if (_autoSyncRunning)
+            if (_autoSyncRunning && _syncCts?.Token == ct)
             {
                 _autoSyncRunning = false;
                 Invoke(() =>
@@ -531,7 +531,12 @@ internal class ClientMainForm : Form
             return;
         }
 
-        if (!Directory.Exists(savePath)) Directory.CreateDirectory(savePath);
+        try { if (!Directory.Exists(savePath)) Directory.CreateDirectory(savePath); }
+        catch (Exception ex)
+        {
+            System.Windows.Forms.MessageBox.Show("无法创建保存路径: " + ex.Message, "提示");
+            return;
+        }
 
         _downloader = new ClientDownloader(cookie);
         _dlCts      = new CancellationTokenSource();
@@ -699,7 +704,7 @@ internal class ClientMainForm : Form
         var pad = new Panel { Height=20, Dock=DockStyle.Top, BackColor=CTheme.BgDark };
         var titleBar = new Panel { Height=44, Dock=DockStyle.Top, BackColor=CTheme.BgPanel };
         titleBar.Paint += (_,pe)=>{
-            pe.Graphics.DrawLine(new Pen(CTheme.Border),0,titleBar.Height-1,titleBar.Width,titleBar.Height-1);
+            using (var pen = new Pen(CTheme.Border)) pe.Graphics.DrawLine(pen,0,titleBar.Height-1,titleBar.Width,titleBar.Height-1);
             TextRenderer.DrawText(pe.Graphics,"基本设置",CTheme.FontTitle,new Rectangle(16,0,200,titleBar.Height),CTheme.TextPrimary,TextFormatFlags.Left|TextFormatFlags.VerticalCenter);
         };
         var body = new Panel { Dock=DockStyle.Fill, BackColor=CTheme.BgCard };
@@ -793,7 +798,7 @@ internal class ClientMainForm : Form
         var pad = new Panel { Height=20, Dock=DockStyle.Top, BackColor=CTheme.BgDark };
         var titleBar = new Panel { Height=44, Dock=DockStyle.Top, BackColor=CTheme.BgPanel };
         titleBar.Paint += (_,pe)=>{
-            pe.Graphics.DrawLine(new Pen(CTheme.Border),0,titleBar.Height-1,titleBar.Width,titleBar.Height-1);
+            using (var pen = new Pen(CTheme.Border)) pe.Graphics.DrawLine(pen,0,titleBar.Height-1,titleBar.Width,titleBar.Height-1);
             TextRenderer.DrawText(pe.Graphics,"个人资料",CTheme.FontTitle,new Rectangle(16,0,200,titleBar.Height),CTheme.TextPrimary,TextFormatFlags.Left|TextFormatFlags.VerticalCenter);
         };
         var body = new Panel { Dock=DockStyle.Fill, BackColor=CTheme.BgCard, AutoScroll=true };
